@@ -24,7 +24,7 @@ using static FunctionalProgramming.Prelude;
 
 namespace StEditor.DAL;
 
-internal class ProgramRepository : RepositoryAgent<Program, Guid>
+internal partial class ProgramRepository : RepositoryAgent<Program, Guid>
 {
     private readonly IEventStore _eventStore;
     private readonly IAgent<ISerializerMessage> _serializer;
@@ -52,6 +52,7 @@ internal class ProgramRepository : RepositoryAgent<Program, Guid>
         RegisterHandler<CreateProgram>(Handle);
         RegisterAskHandler<LoadAllComponentUIds, FList<Guid>>(Handle);
         RegisterAskHandler<LoadComponentUIdsByName, FList<Guid>>(Handle);
+        RegisterAskHandler<LoadAllPrograms, ProgramSnapshot[]>(Handle);
     }
 
     private async Task Handle(CreateProgram c)
