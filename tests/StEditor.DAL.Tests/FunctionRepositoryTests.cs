@@ -87,17 +87,22 @@ public sealed class FunctionRepositoryTests : IDisposable
         var function = await CreateFunction("Add");
         var functionBlock = await CreateFunctionBlock("Valve");
         var succeeded = 0;
+        async Task Succeed()
+        {
+            await Task.Yield();
+            succeeded++;
+        }
 
         await _functions.Send(new UpdateFunctionByComponentUId(
             function.FunctionComponentUId,
             updated => Task.Run(() => updated.RecordEvent(updated.UniqueId)),
             _wiring.Handler,
-            () => Task.FromResult(++succeeded)));
+            Succeed));
         await _functionBlocks.Send(new UpdateFunctionBlockByComponentUId(
             functionBlock.FunctionBlockComponentUId,
             updated => Task.Run(() => updated.RecordEvent(updated.UniqueId)),
             _wiring.Handler,
-            () => Task.FromResult(++succeeded)));
+            Succeed));
 
         Assert.Equal(2, succeeded);
         Assert.Equal(["Add", "Valve", function.UniqueId, functionBlock.UniqueId], _wiring.Events.Messages);

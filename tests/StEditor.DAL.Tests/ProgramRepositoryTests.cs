@@ -33,12 +33,13 @@ public sealed class ProgramRepositoryTests : IDisposable
     {
         var program = NewProgram();
         program.RecordEvent("created");
+        program.RecordEvent("named");
 
         var stored = await Create(program);
 
         Assert.Equal(program.CreateSnapshot(), stored);
         Assert.Empty(_wiring.EventStore.ReadStream(program.UniqueId.ToString())!);
-        Assert.Equal(["created"], _wiring.Events.Messages);
+        Assert.Equal(["created", "named"], _wiring.Events.Messages);
         Assert.Empty(_wiring.Errors.Messages);
     }
 

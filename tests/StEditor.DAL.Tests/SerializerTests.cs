@@ -12,7 +12,7 @@ namespace StEditor.DAL.Tests;
 
 public sealed class SerializerTests : IDisposable
 {
-    private const string MainSource = "(* the cell's PROGRAM *)\nprogram Main\nEND_PROGRAM\n";
+    private const string MainSource = "(* PROGRAM Cell, renamed *)\nprogram Main\nEND_PROGRAM\n";
     private const string AddSource = "FUNCTION Add : INT\nEND_FUNCTION\n";
     private const string ValveSource = "Function_Block Valve\nEND_FUNCTION_BLOCK\n";
 
@@ -95,6 +95,22 @@ public sealed class SerializerTests : IDisposable
 
         Assert.Single(_wiring.Errors.Messages);
         Assert.False(await _serializer.Ask<bool>(new HasProgramBeenSaved(_main)));
+    }
+
+    [Fact]
+    public async Task Serialize_ToABareFileName_WritesIntoTheCurrentFolder()
+    {
+        var bareName = $"Bare{Guid.NewGuid():N}";
+        try
+        {
+            await _serializer.Send(new SerializeProgram(_main, bareName, MainSource));
+
+            Assert.Equal(MainSource, File.ReadAllText(bareName + ".st"));
+        }
+        finally
+        {
+            File.Delete(bareName + ".st");
+        }
     }
 
     [Fact]
