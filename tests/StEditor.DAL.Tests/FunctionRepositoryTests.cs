@@ -111,20 +111,14 @@ public sealed class FunctionRepositoryTests : IDisposable
     [Fact]
     public async Task UpdateByComponentUId_OfAnUnknownComponent_ReachesOnFailure_OrTheErrorHandlerWithoutOne()
     {
-        var failures = new List<Exception>();
-        Task Fail(Exception ex)
-        {
-            failures.Add(ex);
-            return Task.CompletedTask;
-        }
+        var failures = new Recorder();
 
-
-        await _functions.Send(new UpdateFunctionByComponentUId(Guid.NewGuid(), _ => Task.CompletedTask, _wiring.Handler, OnFailure: Fail));
-        await _functionBlocks.Send(new UpdateFunctionBlockByComponentUId(Guid.NewGuid(), _ => Task.CompletedTask, _wiring.Handler, OnFailure: Fail));
+        await _functions.Send(new UpdateFunctionByComponentUId(Guid.NewGuid(), _ => Task.CompletedTask, _wiring.Handler, OnFailure: failures.Send));
+        await _functionBlocks.Send(new UpdateFunctionBlockByComponentUId(Guid.NewGuid(), _ => Task.CompletedTask, _wiring.Handler, OnFailure: failures.Send));
         await _functions.Send(new UpdateFunctionByComponentUId(Guid.NewGuid(), _ => Task.CompletedTask, _wiring.Handler));
         await _functionBlocks.Send(new UpdateFunctionBlockByComponentUId(Guid.NewGuid(), _ => Task.CompletedTask, _wiring.Handler));
 
-        Assert.Equal(2, failures.OfType<InvalidOperationException>().Count());
+        Assert.Equal(2, failures.Messages.OfType<InvalidOperationException>().Count());
         Assert.Equal(2, _wiring.Errors.Messages.OfType<InvalidOperationException>().Count());
     }
 

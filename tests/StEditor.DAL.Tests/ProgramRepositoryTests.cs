@@ -106,21 +106,14 @@ public sealed class ProgramRepositoryTests : IDisposable
     [Fact]
     public async Task Update_OfAnUnknownId_ReachesOnFailure_OrTheErrorHandlerWithoutOne()
     {
-        var failures = new List<Exception>();
-        Task Fail(Exception ex)
-        {
-            failures.Add(ex);
-            return Task.CompletedTask;
-        }
-
+        var failures = new Recorder();
         Task Update(Program _) => Task.CompletedTask;
 
-        await _repository.Send(new UpdateProgramByComponentUId(Guid.NewGuid(), Update, _wiring.Handler, OnFailure: Fail));
-        await _repository.Send(new UpdateProgramByUniqueId(Guid.NewGuid(), Update, _wiring.Handler, OnFailure: Fail));
+        await _repository.Send(new UpdateProgramByComponentUId(Guid.NewGuid(), Update, _wiring.Handler, OnFailure: failures.Send));
+        await _repository.Send(new UpdateProgramByUniqueId(Guid.NewGuid(), Update, _wiring.Handler, OnFailure: failures.Send));
         await _repository.Send(new UpdateProgramByUniqueId(Guid.NewGuid(), Update, _wiring.Handler));
 
-        Assert.All(failures, ex => Assert.IsType<InvalidOperationException>(ex));
-        Assert.Equal(2, failures.Count);
+        Assert.Equal(2, failures.Messages.OfType<InvalidOperationException>().Count());
         Assert.IsType<InvalidOperationException>(Assert.Single(_wiring.Errors.Messages));
     }
 

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using AgentModel.Messages.EventStore;
 using FunctionalProgramming;
 using StEditor.Application.Domain;
@@ -172,17 +171,16 @@ public sealed class SerializerTests : IDisposable
     public async Task Rename_MovesTheFile_KeepsItSavedUnderTheNewFileName_ThenOnSuccess()
     {
         await SerializeAll();
-        var outcomes = new ConcurrentQueue<Exception?>();
-        Task Succeed() => Task.Run(() => outcomes.Enqueue(null));
-        Task Fail(Exception ex) => Task.Run(() => outcomes.Enqueue(ex));
+        var outcomes = new Recorder();
+        Task Succeed() => Task.Run(() => outcomes.Send("renamed"));
         string NewFileName(Name name) => name.FileName + "2";
 
-        await _serializer.Send(new RenameProgramFile(_main.UniqueId, _main.Name.FileName, NewFileName(_main.Name), Succeed, Fail));
-        await _serializer.Send(new RenameFunctionFile(_add.UniqueId, _add.Name.FileName, NewFileName(_add.Name), Succeed, Fail));
-        await _serializer.Send(new RenameFunctionBlockFile(_valve.UniqueId, _valve.Name.FileName, NewFileName(_valve.Name), Succeed, Fail));
+        await _serializer.Send(new RenameProgramFile(_main.UniqueId, _main.Name.FileName, NewFileName(_main.Name), Succeed, outcomes.Send));
+        await _serializer.Send(new RenameFunctionFile(_add.UniqueId, _add.Name.FileName, NewFileName(_add.Name), Succeed, outcomes.Send));
+        await _serializer.Send(new RenameFunctionBlockFile(_valve.UniqueId, _valve.Name.FileName, NewFileName(_valve.Name), Succeed, outcomes.Send));
 
-        Assert.True(SpinWait.SpinUntil(() => outcomes.Count == 3, 5000));
-        Assert.Equal([null, null, null], outcomes);
+        Assert.True(SpinWait.SpinUntil(() => outcomes.Messages.Length == 3, 5000));
+        Assert.Equal(["renamed", "renamed", "renamed"], outcomes.Messages);
         Assert.Equal(MainSource, File.ReadAllText(NewFileName(_main.Name) + ".st"));
         Assert.False(File.Exists(_main.Name.FileName + ".st"));
         Assert.Equal(
@@ -196,15 +194,14 @@ public sealed class SerializerTests : IDisposable
     [Fact]
     public async Task Rename_OfANeverSavedComponent_ReachesOnFailure()
     {
-        var failures = new ConcurrentQueue<Exception>();
-        Task Fail(Exception ex) => Task.Run(() => failures.Enqueue(ex));
+        var failures = new Recorder();
 
-        await _serializer.Send(new RenameProgramFile(_main.UniqueId, "Main", "Main2", () => Task.CompletedTask, Fail));
-        await _serializer.Send(new RenameFunctionFile(_add.UniqueId, "Add", "Add2", () => Task.CompletedTask, Fail));
-        await _serializer.Send(new RenameFunctionBlockFile(_valve.UniqueId, "Valve", "Valve2", () => Task.CompletedTask, Fail));
+        await _serializer.Send(new RenameProgramFile(_main.UniqueId, "Main", "Main2", () => Task.CompletedTask, failures.Send));
+        await _serializer.Send(new RenameFunctionFile(_add.UniqueId, "Add", "Add2", () => Task.CompletedTask, failures.Send));
+        await _serializer.Send(new RenameFunctionBlockFile(_valve.UniqueId, "Valve", "Valve2", () => Task.CompletedTask, failures.Send));
 
-        Assert.True(SpinWait.SpinUntil(() => failures.Count == 3, 5000));
-        Assert.All(failures, ex => Assert.IsType<InvalidOperationException>(ex));
+        Assert.True(SpinWait.SpinUntil(() => failures.Messages.Length == 3, 5000));
+        Assert.All(failures.Messages, ex => Assert.IsType<InvalidOperationException>(ex));
     }
 
     [Fact]
