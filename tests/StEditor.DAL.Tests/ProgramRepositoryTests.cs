@@ -63,44 +63,20 @@ public sealed class ProgramRepositoryTests : IDisposable
     }
 
     [Fact]
-    public async Task UpdateProgramByComponentUId_RunsTheUpdate_ForwardsItsEvents_ThenOnSuccess()
+    public async Task UpdateByComponentUIdOrUniqueId_RunsTheUpdate_ForwardsItsEvents_ThenOnSuccess()
     {
         var stored = await Create(NewProgram());
-        var succeeded = false;
+        var succeeded = 0;
+        Task Update(Program program) => Task.Run(() => program.RecordEvent(program.UniqueId));
 
         await _repository.Send(new UpdateProgramByComponentUId(
-            stored.ProgramComponentUId,
-            program =>
-            {
-                program.RecordEvent(program.UniqueId);
-                return Task.CompletedTask;
-            },
-            _wiring.Handler,
-            () => Task.FromResult(succeeded = true)));
-
-        Assert.True(succeeded);
-        Assert.Equal([stored.UniqueId], _wiring.Events.Messages);
-        Assert.Equal(stored, (await Load(stored.ProgramComponentUId))!.CreateSnapshot());
-    }
-
-    [Fact]
-    public async Task UpdateProgramByUniqueId_RunsTheUpdate_ForwardsItsEvents_ThenOnSuccess()
-    {
-        var stored = await Create(NewProgram());
-        var succeeded = false;
-
+            stored.ProgramComponentUId, Update, _wiring.Handler, () => Task.FromResult(++succeeded)));
         await _repository.Send(new UpdateProgramByUniqueId(
-            stored.UniqueId,
-            program =>
-            {
-                program.RecordEvent("updated");
-                return Task.CompletedTask;
-            },
-            _wiring.Handler,
-            () => Task.FromResult(succeeded = true)));
+            stored.UniqueId, Update, _wiring.Handler, () => Task.FromResult(++succeeded)));
 
-        Assert.True(succeeded);
-        Assert.Equal(["updated"], _wiring.Events.Messages);
+        Assert.Equal(2, succeeded);
+        Assert.Equal([stored.UniqueId, stored.UniqueId], _wiring.Events.Messages);
+        Assert.Equal(stored, (await Load(stored.ProgramComponentUId))!.CreateSnapshot());
     }
 
     [Fact]
