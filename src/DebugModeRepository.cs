@@ -50,13 +50,7 @@ internal sealed class DebugModeRepository : RepositoryAgent<Application.Domain.D
     {
         _debugMode = None;
 
-        return _debugMode.MatchAll(
-            () =>
-            {
-                Option<Func<Task>> functions = c.OnReseted;
-                return functions.Tap(callback => callback());
-            }
-       );
+        return _debugMode.MatchAll(() => c.OnReseted.Tap(callback => callback()));
     }
 
     /// <summary>
@@ -66,14 +60,11 @@ internal sealed class DebugModeRepository : RepositoryAgent<Application.Domain.D
     private Task Handle(UpdateDebugMode c) =>
         TryCatch(() =>
         {
-            Option<Application.Domain.DebugMode.DebugMode> optionalDebugMode =
-                _debugMode
-                    .ThrowIfNone<InvalidOperationException>()
-                    .Map(debugModeSnapshot => new Application.Domain.DebugMode.DebugMode(debugModeSnapshot));
-
             // The stored snapshot is replaced before the recorded events are sent and before
             // OnSuccess runs, so both of them follow the updated state.
-            return optionalDebugMode
+            return _debugMode
+                .ThrowIfNone<InvalidOperationException>()
+                .Map(debugModeSnapshot => new Application.Domain.DebugMode.DebugMode(debugModeSnapshot))
                 .Tap(debugMode => c.Update(debugMode))
                 .Tap(debugMode => _debugMode = debugMode.CreateSnapshot())
                 .Tap(debugMode => c.Handler.Tap(handler => handler.SendAllRecordedEvents(debugMode)))

@@ -120,13 +120,12 @@ internal sealed class FunctionBlockRepository : RepositoryAgent<FunctionBlock, G
         {
             _functionBlocks.Remove(item.Key);
 
-            await _eventStore.Send(new AgentModel.Messages.EventStore.RemoveEventStream(StreamNameFrom(item.Key)));
+            await _eventStore.Send(new RemoveEventStream(StreamNameFrom(item.Key)));
         }
 
         await _serializer.Send(new ResetSavedFunctionBlocks());
         
-        Option<Func<Task>> functions = c.OnReseted;
-        await functions.Tap(async func => await func()).Ignore();
+        await c.OnReseted.Tap(func => func()).Ignore();
     }
     
     /// <summary>

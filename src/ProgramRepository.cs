@@ -95,21 +95,18 @@ internal partial class ProgramRepository : RepositoryAgent<Program, Guid>
     {
         // Throws InvalidOperationException directly when nothing matches or more than one snapshot
         // matches.
-        var f = _programCodes.Values.SingleOrDefault(programCode => programCode.ProgramComponentUId == c.ComponentUId)
+        var programCode = _programCodes.Values.SingleOrDefault(programCode => programCode.ProgramComponentUId == c.ComponentUId)
                 ?? throw new InvalidOperationException();
 
-        _programCodes.Remove(f.UniqueId);
-
-        // The event carries the component id, the unique id and the name, read from the snapshot
-        // before it is discarded.
-        var evnt = new ProgramRemoved(c.ComponentUId, f.UniqueId, f.Name.Value);
+        _programCodes.Remove(programCode.UniqueId);
 
         // The serializer, handler and event store calls run concurrently; this task completes when
-        // all three do.
+        // all three do. The event carries the component id, the unique id and the name, read from
+        // the snapshot before it is discarded.
         return Task.WhenAll(
-            _serializer.Send(new RemoveProgramFiles(f.Name.FileName, f.UniqueId)),
-            c.Handler.Send(evnt),
-            _eventStore.Send(new RemoveEventStream(StreamNameFrom(f.UniqueId)))
+            _serializer.Send(new RemoveProgramFiles(programCode.Name.FileName, programCode.UniqueId)),
+            c.Handler.Send(new ProgramRemoved(c.ComponentUId, programCode.UniqueId, programCode.Name.Value)),
+            _eventStore.Send(new RemoveEventStream(StreamNameFrom(programCode.UniqueId)))
         );
     }
 
@@ -117,11 +114,11 @@ internal partial class ProgramRepository : RepositoryAgent<Program, Guid>
     {
         // Each stream removal is awaited in turn before the serializer resets saved programs and
         // the optional callback runs.
-        foreach (var f in _programCodes)
+        foreach (var item in _programCodes)
         {
-            _programCodes.Remove(f.Key);
+            _programCodes.Remove(item.Key);
 
-            await _eventStore.Send(new RemoveEventStream(StreamNameFrom(f.Key)));
+            await _eventStore.Send(new RemoveEventStream(StreamNameFrom(item.Key)));
         }
 
         await _serializer.Send(new ResetSavedPrograms(null));

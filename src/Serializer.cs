@@ -102,7 +102,7 @@ internal sealed class Serializer : BaseReplyAgent<ISerializerMessage>
             return c.FileNames.SingleOrDefault(item => item.EndsWith("st")).AsOption().Match(
                 sourceCodeFile =>
                 {
-                    var fb = Some(Unit.Default)
+                    return Some(Unit.Default)
                         .Map(async _ => new FunctionBlockSnapshot(
                             Guid.NewGuid(),
                             new Name(_parseSourceCodeService.ParseFunctionBlock(await _fileSystemService.ReadFile(sourceCodeFile)).InstanceName,
@@ -114,11 +114,8 @@ internal sealed class Serializer : BaseReplyAgent<ISerializerMessage>
                             // disk, so HasFunctionBlockBeenSaved returns true for it until the
                             // editor's copy changes.
                             _savedFunctionBlockComponents[snapshot.UniqueId] = snapshot;
-                            return;
                         })
                         .GetOrElse(() => throw new InvalidOperationException());
-
-                    return fb;
                 },
                 () => throw new InvalidOperationException());
         });
@@ -135,7 +132,7 @@ internal sealed class Serializer : BaseReplyAgent<ISerializerMessage>
             return c.FileNames.SingleOrDefault(item => item.EndsWith("st")).AsOption().Match(
                 sourceCodeFile =>
                 {
-                    var function = Some(Unit.Default)
+                    return Some(Unit.Default)
                         .Map(async _ => new FunctionSnapshot(
                             Guid.NewGuid(),
                             new Name(_parseSourceCodeService.ParseFunction(await _fileSystemService.ReadFile(sourceCodeFile)).InstanceName,
@@ -144,11 +141,8 @@ internal sealed class Serializer : BaseReplyAgent<ISerializerMessage>
                         .Tap(snapshot =>
                         {
                             _savedFunctionComponents[snapshot.UniqueId] = snapshot;
-                            return;
                         })
                         .GetOrElse(() => throw new InvalidOperationException());
-
-                    return function;
                 },
                 () => throw new InvalidOperationException());
         });
@@ -165,7 +159,7 @@ internal sealed class Serializer : BaseReplyAgent<ISerializerMessage>
             return c.FileNames.SingleOrDefault(item => item.EndsWith("st")).AsOption().Match(
                 sourceCodeFile =>
                 {
-                    var program = Some(Unit.Default)
+                    return Some(Unit.Default)
                         .Map(async _ => new ProgramSnapshot(
                             Guid.NewGuid(),
                             new Name(_parseSourceCodeService.ParseProgram(await _fileSystemService.ReadFile(sourceCodeFile)).InstanceName,
@@ -175,11 +169,8 @@ internal sealed class Serializer : BaseReplyAgent<ISerializerMessage>
                         .Tap(snapshot =>
                         {
                             _savedProgramComponents[snapshot.UniqueId] = snapshot;
-                            return;
                         })
                         .GetOrElse(() => throw new InvalidOperationException());
-
-                    return program;
                 },
                 () => throw new InvalidOperationException());
         });
@@ -195,7 +186,6 @@ internal sealed class Serializer : BaseReplyAgent<ISerializerMessage>
             .Tap(_ =>
             {
                 _savedFunctionComponents.Clear();
-                return;
             })
             .AsTask()
             .Ignore();
@@ -210,7 +200,6 @@ internal sealed class Serializer : BaseReplyAgent<ISerializerMessage>
             .Tap(_ =>
             {
                 _savedFunctionBlockComponents.Clear();
-                return;
             })
             .AsTask()
             .Ignore();
@@ -227,7 +216,6 @@ internal sealed class Serializer : BaseReplyAgent<ISerializerMessage>
             .Tap(_ =>
             {
                 _savedProgramComponents.Clear();
-                return;
             })
             .Bind(_ => c.OnReseted)
             .Match(
@@ -243,12 +231,10 @@ internal sealed class Serializer : BaseReplyAgent<ISerializerMessage>
     /// </summary>
     private Task<Option<string>> Handle(ReadSourceCodeFile c)
     {
-        var readFile = TryCatch(() => _fileSystemService.ReadFile(Path.ChangeExtension(c.FileNameTemplate, "st")));
-
-        return readFile.Match(
-            s => Task.FromResult(Some(s)),
-            ex => _errorHandler.Send(ex).Pure<Option<string>>(None));
-
+        return TryCatch(() => _fileSystemService.ReadFile(Path.ChangeExtension(c.FileNameTemplate, "st")))
+            .Match(
+                s => Task.FromResult(Some(s)),
+                ex => _errorHandler.Send(ex).Pure<Option<string>>(None));
     }
 
     /// <summary>
@@ -280,23 +266,20 @@ internal sealed class Serializer : BaseReplyAgent<ISerializerMessage>
     /// </summary>
     private void Handle(RemoveProgramFiles c)
     {
-        var programSource = GenerateFileName(c.TemplateFileName);
         _savedProgramComponents.Remove(c.ProgramCodeUId);
-        File.Delete(programSource);
+        File.Delete(GenerateFileName(c.TemplateFileName));
     }
 
     private void Handle(RemoveFunctionFiles c)
     {
-        var programSource = GenerateFileName(c.TemplateFileName);
         _savedFunctionComponents.Remove(c.FunctionUId);
-        File.Delete(programSource);
+        File.Delete(GenerateFileName(c.TemplateFileName));
     }
 
     private void Handle(RemoveFunctionBlockFiles c)
     {
-        var programSource = GenerateFileName(c.TemplateFileName);
         _savedFunctionBlockComponents.Remove(c.FunctionBlockUId);
-        File.Delete(programSource);
+        File.Delete(GenerateFileName(c.TemplateFileName));
     }
 
     /// <summary>

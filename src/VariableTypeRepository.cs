@@ -22,18 +22,18 @@ internal sealed class VariableTypeRepository : ReadOnlyRepositoryAgent<VariableT
     {
         { "BOOL", new VariableTypeSnapshot("BOOL", "ANY_BIT", 8, typeof(bool), false, true, false) },
 
-        { "BYTE", new VariableTypeSnapshot("BYTE", "ANY_BIT", 8, typeof(byte), (byte)0, byte.MaxValue, 0) },
-        { "WORD", new VariableTypeSnapshot("WORD", "ANY_BIT", 16, typeof(ushort), (ushort)0, ushort.MaxValue, 0) },
-        { "DWORD", new VariableTypeSnapshot("DWORD", "ANY_BIT", 32, typeof(uint), (uint)0, uint.MaxValue, 0) },
-        { "LWORD", new VariableTypeSnapshot("LWORD", "LWORD", 64, typeof(ulong), (ulong)0, ulong.MaxValue, 0) },
+        { "BYTE", new VariableTypeSnapshot("BYTE", "ANY_BIT", 8, typeof(byte), byte.MinValue, byte.MaxValue, 0) },
+        { "WORD", new VariableTypeSnapshot("WORD", "ANY_BIT", 16, typeof(ushort), ushort.MinValue, ushort.MaxValue, 0) },
+        { "DWORD", new VariableTypeSnapshot("DWORD", "ANY_BIT", 32, typeof(uint), uint.MinValue, uint.MaxValue, 0) },
+        { "LWORD", new VariableTypeSnapshot("LWORD", "LWORD", 64, typeof(ulong), ulong.MinValue, ulong.MaxValue, 0) },
 
         { "REAL", new VariableTypeSnapshot("REAL", "ANY_REAL", 32, typeof(double), -3.402823e+38, 3.402823e+38, 0) },
         { "LREAL", new VariableTypeSnapshot("LREAL", "ANY_REAL", 64, typeof(double), double.MinValue, double.MaxValue, 0) },
 
-        { "USINT", new VariableTypeSnapshot("USINT", "ANY_INT", 8, typeof(byte), (byte)0, byte.MaxValue, 0) },
-        { "UINT", new VariableTypeSnapshot("UINT", "ANY_INT", 16, typeof(ushort), (ushort)0, ushort.MaxValue, 0) },
-        { "UDINT", new VariableTypeSnapshot("UDINT", "ANY_INT", 32, typeof(uint), (uint)0, uint.MaxValue, 0) },
-        { "ULINT", new VariableTypeSnapshot("ULINT", "ANY_INT", 64, typeof(ulong), (ulong)0, ulong.MaxValue, 0) },
+        { "USINT", new VariableTypeSnapshot("USINT", "ANY_INT", 8, typeof(byte), byte.MinValue, byte.MaxValue, 0) },
+        { "UINT", new VariableTypeSnapshot("UINT", "ANY_INT", 16, typeof(ushort), ushort.MinValue, ushort.MaxValue, 0) },
+        { "UDINT", new VariableTypeSnapshot("UDINT", "ANY_INT", 32, typeof(uint), uint.MinValue, uint.MaxValue, 0) },
+        { "ULINT", new VariableTypeSnapshot("ULINT", "ANY_INT", 64, typeof(ulong), ulong.MinValue, ulong.MaxValue, 0) },
         { "SINT", new VariableTypeSnapshot("SINT", "ANY_INT", 8, typeof(sbyte), sbyte.MinValue, sbyte.MaxValue, 0) },
         { "INT", new VariableTypeSnapshot("INT", "ANY_INT", 16, typeof(short), short.MinValue, short.MaxValue, 0) },
         { "DINT", new VariableTypeSnapshot("DINT", "ANY_INT", 32, typeof(int), int.MinValue, int.MaxValue, 0) },
