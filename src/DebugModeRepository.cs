@@ -93,7 +93,7 @@ internal sealed class DebugModeRepository : RepositoryAgent<Application.Domain.D
     private Option<DebuggerLocation> Handle(LoadDebuggerLocation c) =>
         _debugMode.ThrowIfNone<InvalidOperationException>().Bind(debugModeSnapshot => debugModeSnapshot.CurrentDebuggerLocation);
 
-    private FList<Breakpoint> Handle(LoadBreakpoints b) =>
+    private FList<Breakpoint> Handle(LoadBreakpoints c) =>
         _debugMode.ThrowIfNone<InvalidOperationException>()
             .Map(debugModeSnapshot => debugModeSnapshot.Breakpoints)
             .Unwrap();

@@ -182,11 +182,11 @@ internal sealed class FunctionBlockRepository : RepositoryAgent<FunctionBlock, G
     /// </summary>
     private FList<Guid> Handle(LoadComponentUIdsByName c) =>
         _functionBlocks.Values
-            .Where(p => string.Equals(p.Name.Value, c.ProgramName, StringComparison.OrdinalIgnoreCase))
-            .Select(p => p.FunctionBlockComponentUId)
+            .Where(fb => string.Equals(fb.Name.Value, c.ProgramName, StringComparison.OrdinalIgnoreCase))
+            .Select(fb => fb.FunctionBlockComponentUId)
             .ToFList();
 
-    private FList<Guid> Handle(LoadAllComponentUIds b) =>
+    private FList<Guid> Handle(LoadAllComponentUIds c) =>
         _functionBlocks
             .Select(fb => fb.Value.FunctionBlockComponentUId)
             .ToFList();

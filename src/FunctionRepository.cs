@@ -105,8 +105,8 @@ internal sealed class FunctionRepository : RepositoryAgent<Function, Guid>
     /// name, and an empty list means none matched.
     /// </summary>
     private FList<Guid> Handle(LoadComponentUIdsByName c) =>
-        _functions.Values.Where(p => string.Equals(p.Name.Value, c.ProgramName, StringComparison.OrdinalIgnoreCase))
-            .Select(p => p.FunctionComponentUId).ToFList();
+        _functions.Values.Where(f => string.Equals(f.Name.Value, c.ProgramName, StringComparison.OrdinalIgnoreCase))
+            .Select(f => f.FunctionComponentUId).ToFList();
 
     /// <summary>
     /// Unlike the update, this throws InvalidOperationException directly when there is no match or
@@ -160,7 +160,7 @@ internal sealed class FunctionRepository : RepositoryAgent<Function, Guid>
             : Function.FromSnapshot(function);
     }
 
-    private FList<Guid> Handle(LoadAllComponentUIds b) =>
+    private FList<Guid> Handle(LoadAllComponentUIds c) =>
         _functions.Select(f => f.Value.FunctionComponentUId).ToFList();
 
     /// <summary>

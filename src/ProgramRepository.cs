@@ -167,7 +167,7 @@ internal partial class ProgramRepository : RepositoryAgent<Program, Guid>
             .OnFailure(ex => onFailure.AsOption().IfNone(() => _errorHandler.Send(ex)).Tap(func => func(ex)))
             .Ignore();
 
-    private FList<Guid> Handle(LoadAllComponentUIds b) =>
+    private FList<Guid> Handle(LoadAllComponentUIds c) =>
        _programCodes.Select(prg => prg.Value.ProgramComponentUId).ToFList();
 
     /// <summary>

@@ -441,11 +441,11 @@ internal sealed class Serializer : BaseReplyAgent<ISerializerMessage>
 
     /// <summary>
     /// Creates the target folder before writing, because writing into a missing folder would fail.
-    /// The serialize handlers pass the directory of scFileName as folderPath.
+    /// The serialize handlers pass the directory of sourceFileName as folderPath.
     /// </summary>
-    private async Task SerializeSourceCode(string sourceCode, string folderPath, string scFileName)
+    private async Task SerializeSourceCode(string sourceCode, string folderPath, string sourceFileName)
     {
         _fileSystemService.CreateDirectoryIfNotExist(folderPath);
-        await _fileSystemService.WriteFile(scFileName, sourceCode);
+        await _fileSystemService.WriteFile(sourceFileName, sourceCode);
     }
 }
